@@ -147,9 +147,9 @@ public sealed class MeterControl : Control
                     double a = (200 + 140 * f) * Math.PI / 180;
                     float cx = arc.Left + arc.Width / 2f, cy = arc.Top + arc.Height / 2f;
                     using (Pen needle = new Pen(TxActive ? Color.FromArgb(255, 120, 78) : Color.FromArgb(235, 235, 225), 2.2f))
-                        g.DrawLine(needle, cx, cy, cx + (float)Math.Cos(a) * arc.Width / 2f, cy + (float)Math.Sin(a) * arc.Height / 2f);
+                        g.DrawLine(needle, cx + (float)Math.Cos(a) * arc.Width * 0.25f, cy + (float)Math.Sin(a) * arc.Height * 0.25f, cx + (float)Math.Cos(a) * arc.Width / 2f, cy + (float)Math.Sin(a) * arc.Height / 2f);
                 }
-                TextRenderer.DrawText(g, MainText(), bigFont, new Rectangle(0, h / 2, w, h / 3), TxActive ? Color.FromArgb(255, 190, 120) : Color.FromArgb(225, 234, 237), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, MainText(), bigFont, new Rectangle(0, h * 3 / 5, w, h / 3), TxActive ? Color.FromArgb(255, 190, 120) : Color.FromArgb(225, 234, 237), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             else
             {
