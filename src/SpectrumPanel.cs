@@ -17,14 +17,12 @@ using System.Windows.Forms;
 /// </summary>
 public sealed class SpectrumPanel : Control
 {
-    private const int WaterfallRows = 200;
     private const int PersistenceSweeps = 8;
     private const int PbtThrottleMs = 80;
     /// <summary>
     /// Icom amplitudes run to about 160; larger values fill the scope.
     /// </summary>
     private const double FullScale = 160.0;
-    private static readonly double[] WaterfallRowsPerSweep = { 0.25, 0.5, 1, 2, 4, 8 };
 
     private readonly object sync = new object();
     private byte[] lastSweep;
@@ -33,9 +31,7 @@ public sealed class SpectrumPanel : Control
     private readonly List<double[]> averageHistory = new List<double[]>();
     private readonly List<double[]> persistence = new List<double[]>();
     private double[] peakTrace;
-    private Bitmap waterfall;
-    private int waterfallHead;
-    private double waterfallCredit;
+    private readonly WaterfallRing waterfall = new WaterfallRing();
     private int averageCount = 1;
     private bool peakHoldEnabled;
 
@@ -88,8 +84,7 @@ public sealed class SpectrumPanel : Control
             peakTrace = null;
             // The sweep on show is processed again when it is next handed in.
             lastSweep = null;
-            if (waterfall != null) { waterfall.Dispose(); waterfall = null; }
-            waterfallCredit = 0;
+            waterfall.Clear();
         }
     }
 
@@ -121,8 +116,7 @@ public sealed class SpectrumPanel : Control
                 if (peakTrace == null || peakTrace.Length != avg.Length) peakTrace = (double[])avg.Clone();
                 else for (int i = 0; i < avg.Length; i++) peakTrace[i] = Math.Max(peakTrace[i], avg[i]);
             }
-            waterfallCredit += WaterfallRowsPerSweep[Math.Max(0, Math.Min(5, WaterfallSpeedMode))];
-            while (waterfallCredit >= 1) { AddWaterfallRow(AveragedTrace()); waterfallCredit -= 1; }
+            waterfall.AddSweep(AveragedTrace(), WaterfallSpeedMode, WaterfallColorMode, WaterfallLevel);
         }
         LowHz = lowHz;
         HighHz = highHz;
@@ -172,29 +166,12 @@ public sealed class SpectrumPanel : Control
     }
 
     /// <summary>
-    /// WaterfallLevel is display gain only: 20 shows 1.5 times the amplitude, -20 half of it.
+    /// WaterfallLevel is display gain only: 20 shows 1.5 times the amplitude, -20 half of it. The
+    /// curve keeps the noise floor dark while signals run to full colour.
     /// </summary>
     public static double WaterfallIntensity(double amplitude, int level)
     {
-        return amplitude * (1.0 + level / 40.0);
-    }
-
-    private void AddWaterfallRow(double[] trace)
-    {
-        if (trace == null) return;
-        if (waterfall == null || waterfall.Width != trace.Length)
-        {
-            if (waterfall != null) waterfall.Dispose();
-            waterfall = new Bitmap(trace.Length, WaterfallRows, PixelFormat.Format32bppRgb);
-            using (Graphics g = Graphics.FromImage(waterfall)) g.Clear(Color.Black);
-            waterfallHead = 0;
-        }
-        // Rows go upwards through the ring; the newest row is at waterfallHead.
-        waterfallHead = (waterfallHead + WaterfallRows - 1) % WaterfallRows;
-        int[] row = new int[trace.Length];
-        for (int i = 0; i < row.Length; i++) row[i] = WaterfallColor(WaterfallColorMode, WaterfallIntensity(trace[i], WaterfallLevel)).ToArgb();
-        BitmapData data = waterfall.LockBits(new Rectangle(0, waterfallHead, trace.Length, 1), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
-        try { Marshal.Copy(row, 0, data.Scan0, row.Length); } finally { waterfall.UnlockBits(data); }
+        return Math.Pow(Math.Max(0, Math.Min(1, amplitude * (1.0 + level / 40.0))), 1.8);
     }
 
     private Rectangle PlotArea()
@@ -308,17 +285,7 @@ public sealed class SpectrumPanel : Control
             Traces(out trace, out peak);
             older = new List<double[]>(persistence);
             Rectangle wfRect = ViewMode == 1 ? plot : ViewMode == 2 ? new Rectangle(plot.Left, plot.Top + plot.Height * 45 / 100 + 2, plot.Width, plot.Height - plot.Height * 45 / 100 - 2) : Rectangle.Empty;
-            if (waterfall != null && wfRect.Height > 0)
-            {
-                g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                g.PixelOffsetMode = PixelOffsetMode.Half;
-                int newer = WaterfallRows - waterfallHead;
-                float rowH = wfRect.Height / (float)WaterfallRows;
-                g.DrawImage(waterfall, new RectangleF(wfRect.Left, wfRect.Top, wfRect.Width, newer * rowH), new RectangleF(0, waterfallHead, waterfall.Width, newer), GraphicsUnit.Pixel);
-                if (waterfallHead > 0)
-                    g.DrawImage(waterfall, new RectangleF(wfRect.Left, wfRect.Top + newer * rowH, wfRect.Width, waterfallHead * rowH), new RectangleF(0, 0, waterfall.Width, waterfallHead), GraphicsUnit.Pixel);
-                g.PixelOffsetMode = PixelOffsetMode.Default;
-            }
+            if (wfRect.Height > 0) waterfall.Draw(g, wfRect);
         }
         g.SmoothingMode = SmoothingMode.AntiAlias;
         Rectangle scope = ViewMode == 0 ? plot : ViewMode == 2 ? new Rectangle(plot.Left, plot.Top, plot.Width, plot.Height * 45 / 100) : Rectangle.Empty;
@@ -403,5 +370,76 @@ public sealed class SpectrumPanel : Control
         if (badges.Length > 0)
             using (Font f = new Font("Segoe UI Semibold", 7.5f, FontStyle.Bold))
                 TextRenderer.DrawText(g, badges.Trim(), f, new Rectangle(plot.Left + 4, plot.Top + 2, plot.Width - 8, 16), Color.FromArgb(245, 191, 54), TextFormatFlags.Right | TextFormatFlags.NoPadding);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) lock (sync) waterfall.Clear();
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
+    /// The waterfall picture: a ring of coloured rows in a bitmap, newest on top. Speed modes 0-5
+    /// add 0.25, 0.5, 1, 2, 4 or 8 rows per sweep. It holds no window handle; callers lock around
+    /// it. The MK2 external display shares it.
+    /// </summary>
+    internal sealed class WaterfallRing
+    {
+        private const int Height = 200;
+        private static readonly double[] RowsPerSweep = { 0.25, 0.5, 1, 2, 4, 8 };
+        private Bitmap bitmap;
+        private int head;
+        private double credit;
+
+        /// <summary>
+        /// Rows added since the last Clear, at most the ring's height.
+        /// </summary>
+        public int Rows;
+
+        public void AddSweep(double[] amplitudes, int speedMode, int colorMode, int level)
+        {
+            if (amplitudes == null || amplitudes.Length < 2) return;
+            credit += RowsPerSweep[Math.Max(0, Math.Min(5, speedMode))];
+            if (credit < 1) return;
+            if (bitmap == null || bitmap.Width != amplitudes.Length)
+            {
+                double pending = credit;
+                Clear();
+                credit = pending;
+                bitmap = new Bitmap(amplitudes.Length, Height, PixelFormat.Format32bppRgb);
+                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(Color.Black);
+            }
+            int[] row = new int[amplitudes.Length];
+            for (int i = 0; i < row.Length; i++) row[i] = WaterfallColor(colorMode, WaterfallIntensity(amplitudes[i], level)).ToArgb();
+            for (; credit >= 1; credit -= 1)
+            {
+                head = (head + Height - 1) % Height;
+                BitmapData data = bitmap.LockBits(new Rectangle(0, head, row.Length, 1), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                try { Marshal.Copy(row, 0, data.Scan0, row.Length); } finally { bitmap.UnlockBits(data); }
+                Rows = Math.Min(Height, Rows + 1);
+            }
+        }
+
+        public void Draw(Graphics g, Rectangle r)
+        {
+            if (bitmap == null) return;
+            g.InterpolationMode = InterpolationMode.NearestNeighbor;
+            g.PixelOffsetMode = PixelOffsetMode.Half;
+            int newer = Height - head;
+            float rowH = r.Height / (float)Height;
+            g.DrawImage(bitmap, new RectangleF(r.Left, r.Top, r.Width, newer * rowH), new RectangleF(0, head, bitmap.Width, newer), GraphicsUnit.Pixel);
+            if (head > 0)
+                g.DrawImage(bitmap, new RectangleF(r.Left, r.Top + newer * rowH, r.Width, head * rowH), new RectangleF(0, 0, bitmap.Width, head), GraphicsUnit.Pixel);
+            g.PixelOffsetMode = PixelOffsetMode.Default;
+        }
+
+        public void Clear()
+        {
+            if (bitmap != null) bitmap.Dispose();
+            bitmap = null;
+            head = 0;
+            credit = 0;
+            Rows = 0;
+        }
     }
 }
