@@ -13,6 +13,17 @@ using System.Threading;
 using System.Windows.Forms;
 
 public sealed partial class SilverShadowForm : Form {
+    /// <summary>
+    /// The program starts only once the licence check passes.
+    /// </summary>
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        if (!SilverShadowLicense.EnsureActivated()) return;
+        Application.Run(new SilverShadowForm());
+    }
+
     private void LoadSettings() {
         try {
             string path = SettingsFilePath();

@@ -503,7 +503,7 @@ public sealed partial class SilverShadowForm : Form
     {
       int sub = f[5];
       int val = DecodeMeter(f[6], f[7]);
-      if (radioEngine != null) radioEngine.ConfirmMeter(sub, val);
+      if (radioEngine != null) radioEngine.ConfirmMeter((byte)sub, val);
       if (sub == 0x02) { sRaw = val; lastSRawUtc = DateTime.UtcNow; if (sMeter != null) sMeter.RawValue = val; }
       else if (sub == 0x11)
       {

@@ -154,28 +154,8 @@ public sealed partial class SilverShadowForm : Form
         lock (bridgeParseLock) bridgeParseBuffer.Clear();
         Thread.Sleep(150);
 
-        // The scope setup order is main-scope setting, the IC-7610 sub receiver, 0x27 0x10, 0x27
-        // 0x11, then the band view. The sleeps space the frames apart.
         if (activeRadioProfile != null && activeRadioProfile.DirectScope)
-        {
-            SendScopeMainSetting(0x1A, 0x00);
-            if (IsIc7610Profile())
-            {
-                // IC-7610: configure the Sub receiver scope as well.
-                SendCiv(new byte[] { 0x27, 0x13, 0x01 });
-                Thread.Sleep(30);
-                SendScopeReceiverSetting(0x01, 0x1A, 0x00);
-            }
-            Thread.Sleep(35);
-
-            SendCiv(new byte[] { 0x27, 0x10, 0x01 });
-            Thread.Sleep(60);
-
-            SendCiv(new byte[] { 0x27, 0x11, 0x01 });
-            Thread.Sleep(80);
-
-            ApplyScopeForBand(GetBand(activeBand), activeBandPage);
-        }
+            SendDirectScopeSetup();
 
         // IC-7610 reads both receivers through per-receiver queries.
         if (IsIc7610Profile()) QueryIc7610DualState(); else { QueryFrequency(); QueryMode(); }
@@ -208,6 +188,59 @@ public sealed partial class SilverShadowForm : Form
 
         // Manual scans are the authoritative CI-V Q:S map for unknown OH/Xiegu/LC radios.
         if (!TryLoadCapabilityCache()) { PrepareCapabilityUiForScan(); ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(1200); while(connected && (!recommendedRadioInitialCheckComplete || Interlocked.CompareExchange(ref recommendedRadioSetupBusy, 0, 0) != 0)) Thread.Sleep(250); if (connected && !capabilityScanRunning) StartCapabilityScanner(true); }); }
+    }
+
+    /// <summary>
+    /// The scope setup order is main-scope setting, the IC-7610 sub receiver, 0x27 0x10, 0x27
+    /// 0x11, then the band view. The sleeps space the frames apart.
+    /// </summary>
+    private void SendDirectScopeSetup()
+    {
+        SendScopeMainSetting(0x1A, 0x00);
+        if (IsIc7610Profile())
+        {
+            // IC-7610: configure the Sub receiver scope as well.
+            SendCiv(new byte[] { 0x27, 0x13, 0x01 });
+            Thread.Sleep(30);
+            SendScopeReceiverSetting(0x01, 0x1A, 0x00);
+        }
+        Thread.Sleep(35);
+
+        SendCiv(new byte[] { 0x27, 0x10, 0x01 });
+        Thread.Sleep(60);
+
+        SendCiv(new byte[] { 0x27, 0x11, 0x01 });
+        Thread.Sleep(80);
+
+        ApplyScopeForBand(GetBand(activeBand), activeBandPage);
+    }
+
+    /// <summary>
+    /// Tools › RESTART SCOPE MANUALLY: drops the half-read sweep and sends the connect-time scope
+    /// setup and the band's scope range again, on a pool thread since the sends sleep.
+    /// </summary>
+    private void RestartScopeOnUserRequest()
+    {
+        if (!connected) { statusText = L("SCOPE • RADIO NIET VERBONDEN", "SCOPE • RADIO NOT CONNECTED"); return; }
+        if (replayMode) { statusText = L("SCOPE • NIET TIJDENS REPLAY", "SCOPE • NOT DURING REPLAY"); return; }
+        if (lastTx == 1 || softwarePttHeld || softwarePttHoldLatched || softwarePttCommandedTx || selfVoice) { statusText = L("SCOPE • NIET TIJDENS TX", "SCOPE • NOT DURING TX"); return; }
+        if (activeRadioProfile == null || !activeRadioProfile.DirectScope) { statusText = L("SCOPE • GEEN DIRECT SCOPE OP DEZE RADIO", "SCOPE • NO DIRECT SCOPE ON THIS RADIO"); return; }
+        if (Interlocked.Exchange(ref scopeRecoveryBusy, 1) != 0) return;
+        scopeRecoveryAttempts++;
+        ClearScopeTxResume();
+        // Live frames are analysed under rxLock, so the half-read sweep is dropped under it too.
+        lock (bridgeParseLock) bridgeParseBuffer.Clear();
+        lock (rxLock) BridgeResetSweep();
+        bridgeLastScopeReject = "-";
+        directScopeState = DirectScopeState.Starting;
+        statusText = L("SCOPE • HERSTART", "SCOPE • RESTART");
+        AddDiagLog("SCOPE", "USER RESTART #" + scopeRecoveryAttempts.ToString(CultureInfo.InvariantCulture));
+        ThreadPool.QueueUserWorkItem(delegate
+        {
+            try { if (connected) SendDirectScopeSetup(); }
+            catch (Exception ex) { AddDiagLog("SCOPE", "USER RESTART failed: " + ex.Message); }
+            finally { Interlocked.Exchange(ref scopeRecoveryBusy, 0); }
+        });
     }
 
     void DisconnectRadio()

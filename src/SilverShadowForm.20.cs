@@ -828,4 +828,159 @@ async function tick(){
         btnSmartScan.ForeColor = smartScanRunning ? Color.FromArgb(255, 205, 125) : CCyan;
         btnSmartScan.FlatAppearance.BorderColor = smartScanRunning ? Color.Orange : Color.FromArgb(45, 126, 146);
     }
+
+    /// <summary>
+    /// A reading counts for the channel only once it was taken this long after the hop.
+    /// </summary>
+    const int SmartScanSettleMs = 400;
+
+    bool SmartScanTxActive()
+    {
+        return lastTx == 1 || softwarePttHeld || softwarePttHoldLatched || softwarePttCommandedTx || selfVoice;
+    }
+
+    /// <summary>
+    /// The SCAN button: stops a running scan, or starts one over CB channels smartScanStart to
+    /// smartScanEnd, beginning after the current channel when it lies in that range.
+    /// </summary>
+    void ToggleSmartScan()
+    {
+        if (smartScanRunning) { StopSmartScan(L("knop", "button")); return; }
+        if (!connected) { statusText = L("SMART SCAN • VERBIND EERST DE RADIO", "SMART SCAN • CONNECT THE RADIO FIRST"); return; }
+        if (replayMode) { statusText = L("SMART SCAN • NIET TIJDENS REPLAY", "SMART SCAN • NOT DURING REPLAY"); return; }
+        if (SmartScanTxActive()) { statusText = L("SMART SCAN • NIET TIJDENS TX", "SMART SCAN • NOT DURING TX"); return; }
+        int lo = Math.Min(smartScanStart, smartScanEnd), hi = Math.Max(smartScanStart, smartScanEnd);
+        int ch = CurrentChannel();
+        smartScanChannel = ch >= lo && ch <= hi ? ch : lo - 1;
+        // MinValue makes the first tick hop at once.
+        smartScanTunedUtc = DateTime.MinValue;
+        smartScanSignalUtc = DateTime.MinValue;
+        smartScanPausedOnSignal = false;
+        smartScanRunning = true;
+        smartScanTimer.Start();
+        SmartScanUpdateButton();
+        statusText = "SMART SCAN • CH " + lo.ToString("00", CultureInfo.InvariantCulture) + "–" + hi.ToString("00", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Does nothing when no scan runs. The flags change at once on any thread; the timer and the
+    /// button are updated on the UI thread.
+    /// </summary>
+    void StopSmartScan(string reason)
+    {
+        if (!smartScanRunning) return;
+        smartScanRunning = false;
+        smartScanTuning = false;
+        smartScanPausedOnSignal = false;
+        MethodInvoker ui = delegate
+        {
+            smartScanTimer.Stop();
+            SmartScanUpdateButton();
+            statusText = L("SMART SCAN • GESTOPT • ", "SMART SCAN • STOPPED • ") + reason;
+        };
+        if (InvokeRequired) { try { BeginInvoke(ui); } catch { } return; }
+        ui();
+    }
+
+    /// <summary>
+    /// Every 250 ms: after the dwell, hop to the next channel of the range (with active channels
+    /// only, the next one with band activity) and stay while there is a signal, that is the
+    /// squelch open or the S-meter at or above smartScanSignalThreshold, read after the hop.
+    /// </summary>
+    void SmartScanTick()
+    {
+        if (!smartScanRunning) { smartScanTimer.Stop(); return; }
+        if (!connected || replayMode) { StopSmartScan("verbinding verbroken"); return; }
+        if (SmartScanTxActive() || radioMenuQuietMode || capabilityScanRunning) return;
+        DateTime now = DateTime.UtcNow;
+        if ((now - smartScanLastSqlQuery).TotalMilliseconds >= 300)
+        {
+            smartScanLastSqlQuery = now;
+            QueueCivQuery(new byte[] { 0x15, 0x01 }, "SQL-STATUS");
+        }
+        DateTime settled = smartScanTunedUtc == DateTime.MinValue ? DateTime.MaxValue : smartScanTunedUtc.AddMilliseconds(SmartScanSettleMs);
+        bool signal = (lastSquelchUtc > settled && squelchOpen == 1) || (lastSRawUtc > settled && sRaw >= smartScanSignalThreshold);
+        if (signal)
+        {
+            smartScanSignalUtc = now;
+            if (!smartScanPausedOnSignal) { smartScanPausedOnSignal = true; statusText = L("SMART SCAN • SIGNAAL CH ", "SMART SCAN • SIGNAL CH ") + smartScanChannel.ToString("00", CultureInfo.InvariantCulture); }
+            return;
+        }
+        // After a signal the scan hangs on for one dwell before it moves on.
+        if (smartScanPausedOnSignal && (now - smartScanSignalUtc).TotalMilliseconds < smartScanDwellMs) return;
+        smartScanPausedOnSignal = false;
+        if ((now - smartScanTunedUtc).TotalMilliseconds < smartScanDwellMs) return;
+        int lo = Math.Min(smartScanStart, smartScanEnd), hi = Math.Max(smartScanStart, smartScanEnd);
+        int count = hi - lo + 1, next = 0;
+        for (int step = 1; step <= count; step++)
+        {
+            int ch = lo + ((smartScanChannel - lo + step) % count + count) % count;
+            if (!smartScanActiveOnly || activeUntil[ch] > now) { next = ch; break; }
+        }
+        if (next == 0) { statusText = L("SMART SCAN • WACHT OP ACTIVITEIT", "SMART SCAN • WAITING FOR ACTIVITY"); return; }
+        smartScanTuning = true;
+        try { TuneChannel(next); } finally { smartScanTuning = false; }
+        smartScanChannel = next;
+        smartScanTunedUtc = DateTime.UtcNow;
+        statusText = "SMART SCAN • CH " + next.ToString("00", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Tools › SMART SCAN 1–40: from and to channel, dwell and active channels only, saved with
+    /// the settings.
+    /// </summary>
+    void ShowSmartScanSettings()
+    {
+        using (Form dlg = new Form())
+        {
+            dlg.Text = "Silver Shadow • Smart Scan 1–40";
+            dlg.StartPosition = FormStartPosition.CenterParent;
+            dlg.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dlg.MaximizeBox = false; dlg.MinimizeBox = false;
+            dlg.ClientSize = new Size(420, 250);
+            dlg.BackColor = Color.FromArgb(9, 14, 18); dlg.ForeColor = Color.FromArgb(220, 232, 235);
+
+            Label title = new Label();
+            title.Text = "SMART SCAN • CB 1–40";
+            title.Font = new Font("Segoe UI Semibold", 13, FontStyle.Bold);
+            title.ForeColor = CCyan; title.SetBounds(20, 14, 380, 28); dlg.Controls.Add(title);
+
+            // Values are clamped before they are assigned, since NumericUpDown throws outside its range.
+            NumericUpDown from = new NumericUpDown(), to = new NumericUpDown(), dwell = new NumericUpDown();
+            from.Minimum = 1; from.Maximum = 40; from.Value = Math.Max(1, Math.Min(40, smartScanStart));
+            to.Minimum = 1; to.Maximum = 40; to.Value = Math.Max(1, Math.Min(40, smartScanEnd));
+            dwell.Minimum = 1100; dwell.Maximum = 6000; dwell.Increment = 100; dwell.Value = Math.Max(1100, Math.Min(6000, smartScanDwellMs));
+            string[] captions = { L("Van kanaal:", "From channel:"), L("Tot kanaal:", "To channel:"), L("Wachttijd (ms):", "Dwell (ms):") };
+            NumericUpDown[] boxes = { from, to, dwell };
+            for (int i = 0; i < boxes.Length; i++)
+            {
+                Label cap = new Label();
+                cap.Text = captions[i];
+                cap.SetBounds(24, 58 + i * 34, 150, 24); dlg.Controls.Add(cap);
+                boxes[i].SetBounds(180, 55 + i * 34, 100, 26); dlg.Controls.Add(boxes[i]);
+            }
+            CheckBox activeOnly = new CheckBox();
+            activeOnly.Text = L("Alleen actieve kanalen", "Active channels only");
+            activeOnly.Checked = smartScanActiveOnly; activeOnly.AutoSize = true;
+            activeOnly.SetBounds(24, 160, 300, 26); dlg.Controls.Add(activeOnly);
+
+            Button save = new Button();
+            save.Text = L("OPSLAAN", "SAVE");
+            save.SetBounds(160, 204, 115, 31);
+            save.DialogResult = DialogResult.OK; dlg.Controls.Add(save); dlg.AcceptButton = save;
+            Button cancel = new Button();
+            cancel.Text = L("ANNULEREN", "CANCEL");
+            cancel.SetBounds(285, 204, 115, 31);
+            cancel.DialogResult = DialogResult.Cancel; dlg.Controls.Add(cancel); dlg.CancelButton = cancel;
+
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            // The same limits as LoadSettings.
+            smartScanStart = Math.Max(1, Math.Min(40, (int)from.Value));
+            smartScanEnd = Math.Max(1, Math.Min(40, (int)to.Value));
+            smartScanDwellMs = Math.Max(1100, Math.Min(6000, (int)dwell.Value));
+            smartScanActiveOnly = activeOnly.Checked;
+            SaveSettings();
+            statusText = "SMART SCAN • CH " + smartScanStart.ToString("00", CultureInfo.InvariantCulture) + "–" + smartScanEnd.ToString("00", CultureInfo.InvariantCulture) + " • " + smartScanDwellMs.ToString(CultureInfo.InvariantCulture) + " ms";
+        }
+    }
 }

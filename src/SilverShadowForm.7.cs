@@ -9,58 +9,6 @@ using System.Drawing;
 
 public sealed partial class SilverShadowForm : Form
 {
-	private volatile bool connected;
-	
-	/// <summary>
-	/// 1 means on; the toggle handlers treat every other value as off.
-	/// </summary>
-	private volatile int nrOn;
-	private volatile int autoNotchOn;
-	/// <summary>
-	/// The menu sets this only to 1, 2, 4 or 8.
-	/// </summary>
-	private int scopeAverageCount;
-	private bool scopePeakHold;
-	/// <summary>
-	/// Zero means no transmit timeout; the menu offers 0, 30, 60, 120 and 180 seconds.
-	/// </summary>
-	private int txTimeoutSeconds;
-	private string statusText;
-	
-	private int meterStyle;
-	private int scopeVisualStyle;
-
-	private ContextMenuStrip toolsMenu;
-
-	private ToolStripMenuItem miNr;
-	private ToolStripMenuItem miNotch;
-	private ToolStripMenuItem miPreamp;
-	private ToolStripMenuItem miTuner;
-	private ToolStripMenuItem miTuneStart;
-	private ToolStripMenuItem miAvg;
-	private ToolStripMenuItem miPeak;
-	private ToolStripMenuItem miScopeHold;
-	private ToolStripMenuItem miAutoSql;
-	private ToolStripMenuItem miCivRecorder;
-	private ToolStripMenuItem miCivReplay;
-	private ToolStripMenuItem miVhfRepeater;
-	private ToolStripMenuItem miTxTimeout;
-	private ToolStripMenuItem miMeterStyle;
-	private ToolStripMenuItem miScopeStyle;
-	private ToolStripMenuItem miPhoneRemote;
-	private ToolStripMenuItem miExternalApps;
-	private ToolStripMenuItem miMk2ExternalDisplay;
-	private ToolStripMenuItem miRecommendedRadioSetup;
-	private ToolStripMenuItem miWhatsNew;
-	private ToolStripMenuItem miFreqColor;
-	private ToolStripMenuItem miLicenseInfo;
-	private ToolStripMenuItem miActivateLicense;
-	private ToolStripMenuItem miDeactivateLicense;
-
-	private MeterControl sMeter;
-	private SpectrumPanel spectrum;
-	private System.Windows.Forms.Timer trialTimer;
-
 	/// <summary>
 	/// Builds the Tools context menu in display order and stores the items that other members
 	/// update later. Initial checkmarks and labels come from the field values present at call time.

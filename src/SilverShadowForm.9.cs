@@ -464,8 +464,8 @@ public sealed partial class SilverShadowForm : Form
             if (btnTuneStart != null) btnTuneStart.Enabled = false;
             if (btnVoiceAudio != null) btnVoiceAudio.Enabled = false;
             if (btnAuto != null) btnAuto.Enabled = false;
-            // toneButtons is indexed 1 to 8, so the array needs at least nine slots.
-            for (int i = 1; i <= 8; i++) if (toneButtons[i] != null) toneButtons[i].Enabled = false;
+            // toneButtons holds T1 to T8 at indexes 0 to 7.
+            for (int i = 0; i < toneButtons.Length; i++) if (toneButtons[i] != null) toneButtons[i].Enabled = false;
             if (btnView != null) btnView.Enabled = false;
             if (btnWfSpeed != null) btnWfSpeed.Enabled = false;
             if (btnWfLevel != null) btnWfLevel.Enabled = false;
@@ -542,7 +542,7 @@ public sealed partial class SilverShadowForm : Form
             if (btnScopeHold != null) btnScopeHold.Enabled = directScope;
             if (btnVoiceAudio != null) btnVoiceAudio.Enabled = CapabilitySupported("VOICE_AUDIO_MAP");
             if (btnAuto != null) btnAuto.Enabled = voice;
-            for (int i = 1; i <= 8; i++) if (toneButtons[i] != null) toneButtons[i].Enabled = voice;
+            for (int i = 0; i < toneButtons.Length; i++) if (toneButtons[i] != null) toneButtons[i].Enabled = voice;
             if (miVhfRepeater != null) miVhfRepeater.Enabled = CapabilitySupported("VHF_REPEATER");
         }
         catch { }

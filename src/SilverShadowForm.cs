@@ -196,6 +196,9 @@ public sealed partial class SilverShadowForm : Form {
     private volatile int attDb;
     private volatile int nbOn;
     private volatile int agcMode;     // 1=FAST, 2=MID, 3=SLOW
+    /// <summary>
+    /// 1 means on; the toggle handlers treat every other value as off.
+    /// </summary>
     private volatile int nrOn;
     private volatile int autoNotchOn;
     private volatile int preampMode;   // 0=IPO, 1=AMP1, 2=AMP2
@@ -218,8 +221,14 @@ public sealed partial class SilverShadowForm : Form {
     private bool scopeDisplayHold;
     private int featureQueryPhase;
     private DateTime lastFeatureQuery;
+    /// <summary>
+    /// The menu sets this only to 1, 2, 4 or 8.
+    /// </summary>
     private int scopeAverageCount; // 1,2,4,8 CI-V scope averaging
     private bool scopePeakHold;
+    /// <summary>
+    /// Zero means no transmit timeout; the menu offers 0, 30, 60, 120 and 180 seconds.
+    /// </summary>
     private int txTimeoutSeconds;
     private DateTime txStartedAt;
     private bool txTimeoutForced;

@@ -1,0 +1,122 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The main window as Main opens it once the licence check has passed, with its data folder in a
+/// fresh temporary folder. Tests drive it on their own thread and pump its messages while they wait.
+/// </summary>
+internal sealed class App : IDisposable
+{
+    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    public readonly string Home;
+    public readonly SilverShadowForm Form;
+
+    public App(string settings = null)
+    {
+        Home = Path.Combine(Path.GetTempPath(), "ss-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(DataDir(Home));
+        if (settings != null) File.WriteAllText(Path.Combine(DataDir(Home), "settings.ini"), settings);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        Form = new SilverShadowForm();
+        Form.Show();
+        // A full-HD window, as maximized on a desktop, so every lane of the layout is shown.
+        Form.Bounds = new System.Drawing.Rectangle(0, 0, 1900, 1040);
+        Pump(300);
+    }
+
+    public static string DataDir(string home) { return Path.Combine(home, "data", "SilverShadow"); }
+    public string DataDir() { return DataDir(Home); }
+    public string SettingsFile { get { return Path.Combine(DataDir(), "settings.ini"); } }
+
+    public T Get<T>(string field) { return (T)Field(field).GetValue(Form); }
+    public void Set(string field, object value) { Field(field).SetValue(Form, value); }
+
+    public object Call(string method, params object[] args)
+    {
+        try { return typeof(SilverShadowForm).GetMethod(method, Members).Invoke(Form, args); }
+        catch (TargetInvocationException ex) { throw ex.InnerException; }
+    }
+
+    /// <summary>
+    /// Clicks a control or menu item that a field of the form holds.
+    /// </summary>
+    public void Click(string field)
+    {
+        object item = Field(field).GetValue(Form);
+        if (item is ToolStripItem) ((ToolStripItem)item).PerformClick();
+        else ((Button)item).PerformClick();
+        Pump(50);
+    }
+
+    private static FieldInfo Field(string name)
+    {
+        FieldInfo f = typeof(SilverShadowForm).GetField(name, Members);
+        if (f == null) throw new MissingFieldException("SilverShadowForm", name);
+        return f;
+    }
+
+    public static void Pump(int ms)
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        do { Application.DoEvents(); Thread.Sleep(5); } while (sw.ElapsedMilliseconds < ms);
+    }
+
+    public static bool WaitFor(Func<bool> condition, int ms = 5000)
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < ms)
+        {
+            if (condition()) return true;
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return condition();
+    }
+
+    /// <summary>
+    /// Answers the next modal window whose title contains the given text: the action runs inside
+    /// its message loop, then the window is closed unless the action closed it.
+    /// </summary>
+    public static void WhenDialog(string title, Action<Form> answer)
+    {
+        System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };
+        t.Tick += delegate
+        {
+            foreach (Form f in Application.OpenForms)
+            {
+                if (f.Text == null || f.Text.IndexOf(title, StringComparison.OrdinalIgnoreCase) < 0 || !f.Visible) continue;
+                t.Stop();
+                t.Dispose();
+                answer(f);
+                if (!f.IsDisposed && f.Visible) f.Close();
+                return;
+            }
+        };
+        t.Start();
+    }
+
+    public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            T hit = c as T;
+            if (hit != null && match(hit)) return hit;
+            T inner = Find(c, match);
+            if (inner != null) return inner;
+        }
+        return null;
+    }
+
+    public void Dispose()
+    {
+        if (!Form.IsDisposed) { Form.Close(); Form.Dispose(); }
+        Pump(100);
+        try { Directory.Delete(Home, true); } catch { }
+    }
+}
