@@ -181,6 +181,29 @@ public sealed partial class SilverShadowForm : Form
     }
   }
 
+  /// <summary>
+  /// Feeds PortDataReceived from a thread while this port stays the connected one, for runtimes
+  /// whose SerialPort raises no DataReceived.
+  /// </summary>
+  void StartSerialReadPump(SerialPort serialPort)
+  {
+    Thread pump = new Thread(delegate()
+    {
+      while (connected && ReferenceEquals(port, serialPort))
+      {
+        try
+        {
+          if (serialPort.IsOpen && serialPort.BytesToRead > 0) { PortDataReceived(serialPort, null); continue; }
+        }
+        catch (Exception ex) { HandleTransportException(ex); return; }
+        Thread.Sleep(5);
+      }
+    });
+    pump.IsBackground = true;
+    pump.Name = "SilverShadow CI-V read pump";
+    pump.Start();
+  }
+
   void PortDataReceived(object sender, SerialDataReceivedEventArgs e)
   {
     try

@@ -81,13 +81,16 @@ public sealed partial class SilverShadowForm : Form
         // first byte arrives. A higher threshold means the CI-V parser can miss the
         // start of a fragmented frame and show a valid spectrum while boxes/channel
         // numbers remain stale.
-        port.ReceivedBytesThreshold = 1;
+        // Mono does not implement this setter and never raises DataReceived; there a pump thread
+        // hands the bytes to PortDataReceived instead.
+        try { port.ReceivedBytesThreshold = 1; } catch (NotImplementedException) { }
         port.DataReceived += PortDataReceived;
         port.Open();
 
         // Set only after Open succeeds. If Open throws, ToggleConnect's catch runs DisconnectRadio
         // with connected still false.
         connected = true;
+        if (Type.GetType("Mono.Runtime") != null) StartSerialReadPump(port);
         Interlocked.Exchange(ref transportFaultQueued, 0);
         autoReconnectArmed = false; autoReconnectPort = portName; reconnectAttempts = 0; lastReconnectSuccess = DateTime.UtcNow; lastError = "";
         StartCivCommandManager();

@@ -510,7 +510,7 @@ public sealed partial class SilverShadowForm : Form
         {
             settings.Add(new RecommendedRadioSetting(0x47, 0x01, true, "CI-V Transceive", "CI-V Transceive", "AAN", "ON"));
             settings.Add(new RecommendedRadioSetting(0x4A, 0x01, false, "CI-V USB Port", "CI-V USB Port", "Unlink from [REMOTE] (controle)", "Unlink from [REMOTE] (check)"));
-            settings.Add(new RecommendedRadioSetting(0x4B, 0x01, true, "CI-V USB Echo Back", "CI-V USB Echo Back", "UIT", "OFF"));
+            settings.Add(new RecommendedRadioSetting(0x4B, 0x00, true, "CI-V USB Echo Back", "CI-V USB Echo Back", "UIT", "OFF"));
         }
         else if (model.Equals("IC-7300MK2", StringComparison.OrdinalIgnoreCase))
         {

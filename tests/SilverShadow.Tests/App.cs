@@ -17,17 +17,37 @@ internal sealed class App : IDisposable
     public readonly string Home;
     public readonly SilverShadowForm Form;
 
-    public App(string settings = null)
+    public App(string settings = null) : this(settings, null, null) { }
+
+    /// <summary>
+    /// A window set up for the radio: its port and model in the settings and its capability map
+    /// cached, as after an earlier session.
+    /// </summary>
+    public App(Radio radio, string address = "94", string settings = "")
+        : this("Language=EN\r\nLastCom=" + radio.Link + "\r\nRadioModel=" + radio.Model + "\r\n" + settings, radio.CapabilityCache(address), "capability_" + radio.Model + "_" + address + ".sscap") { }
+
+    private App(string settings, string cache, string cacheName)
     {
         Home = Path.Combine(Path.GetTempPath(), "ss-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(DataDir(Home));
+        Directory.CreateDirectory(Path.Combine(DataDir(Home), "RadioReports"));
         if (settings != null) File.WriteAllText(Path.Combine(DataDir(Home), "settings.ini"), settings);
+        if (cache != null) File.WriteAllText(Path.Combine(DataDir(Home), "RadioReports", cacheName), cache);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         Form = new SilverShadowForm();
         Form.Show();
         // A full-HD window, as maximized on a desktop, so every lane of the layout is shown.
         Form.Bounds = new System.Drawing.Rectangle(0, 0, 1900, 1040);
         Pump(300);
+    }
+
+    /// <summary>
+    /// Clicks CONNECT and waits until the link is up and the radio's frequency has been read.
+    /// </summary>
+    public void Connect()
+    {
+        Click("btnConnect");
+        if (!WaitFor(() => Get<bool>("connected") && Get<long>("currentFreq") > 0, 8000))
+            throw new InvalidOperationException("no connection: " + Get<string>("statusText") + " " + Get<string>("lastError"));
     }
 
     public static string DataDir(string home) { return Path.Combine(home, "data", "SilverShadow"); }
