@@ -62,6 +62,7 @@ public sealed class IcomRadio
         else if (model == "IC-9700") addr = 0xA2;
         else { Console.Error.WriteLine("unknown model " + model); return 2; }
         IcomRadio radio = new IcomRadio(addr, Console.OpenStandardOutput(), logPath, sweep);
+        if (model == "IC-9700") radio.frequency = 145500000;
         foreach (string s in sets) { string[] p = s.Split('='); radio.settings[int.Parse(p[0], CultureInfo.InvariantCulture)] = int.Parse(p[1], CultureInfo.InvariantCulture); }
         if (sigs.Count > 0) radio.signals.Clear();
         foreach (string s in sigs) { string[] p = s.Split('/'); radio.signals.Add(new[] { long.Parse(p[0], CultureInfo.InvariantCulture), long.Parse(p[1], CultureInfo.InvariantCulture) }); }

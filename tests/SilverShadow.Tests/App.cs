@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,6 +17,13 @@ internal sealed class App : IDisposable
     private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
     public readonly string Home;
     public readonly SilverShadowForm Form;
+    /// <summary>
+    /// Title and text of every message box the program has shown, answered with MessageAnswer
+    /// where it offers that button and with its first button otherwise.
+    /// </summary>
+    public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
+    public string MessageAnswer = "No";
+    private readonly System.Windows.Forms.Timer messageBoxes = new System.Windows.Forms.Timer { Interval = 50 };
 
     public App(string settings = null) : this(settings, null, null) { }
 
@@ -33,6 +41,10 @@ internal sealed class App : IDisposable
         if (settings != null) File.WriteAllText(Path.Combine(DataDir(Home), "settings.ini"), settings);
         if (cache != null) File.WriteAllText(Path.Combine(DataDir(Home), "RadioReports", cacheName), cache);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        // The pointer rests in a corner, so no window opens under it (a hover can pause a display).
+        Cursor.Position = new System.Drawing.Point(1919, 1079);
+        messageBoxes.Tick += delegate { AnswerMessageBoxes(); };
+        messageBoxes.Start();
         Form = new SilverShadowForm();
         Form.Show();
         // A full-HD window, as maximized on a desktop, so every lane of the layout is shown.
@@ -48,6 +60,8 @@ internal sealed class App : IDisposable
         Click("btnConnect");
         if (!WaitFor(() => Get<bool>("connected") && Get<long>("currentFreq") > 0, 8000))
             throw new InvalidOperationException("no connection: " + Get<string>("statusText") + " " + Get<string>("lastError"));
+        // The automatic radio-setup check reads the radio in quiet mode right after connecting.
+        WaitFor(() => Get<bool>("recommendedRadioInitialCheckComplete") && Get<int>("recommendedRadioSetupBusy") == 0, 10000);
     }
 
     public static string DataDir(string home) { return Path.Combine(home, "data", "SilverShadow"); }
@@ -121,6 +135,47 @@ internal sealed class App : IDisposable
         t.Start();
     }
 
+    private void AnswerMessageBoxes()
+    {
+        foreach (Form f in new System.Collections.Generic.List<Form>(Application.OpenForms.Cast<Form>()))
+        {
+            FieldInfo text = f.GetType().GetField("msgbox_text", Members);
+            if (text == null || !f.Visible || f.IsDisposed) continue;
+            Messages.Add(f.Text + "\n" + text.GetValue(f));
+            Button answer = Find<Button>(f, b => b.Text.Replace("&", "") == MessageAnswer) ?? Find<Button>(f, b => true);
+            if (answer != null) answer.PerformClick(); else f.Close();
+        }
+    }
+
+    public bool WaitForMessage(string part, int ms = 8000)
+    {
+        return WaitFor(() => Messages.Exists(m => m.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0), ms);
+    }
+
+    /// <summary>
+    /// Clicks the Tools menu item whose text starts with the given text, at any depth.
+    /// </summary>
+    public void Menu(string text)
+    {
+        ToolStripMenuItem item = FindItem(Get<ContextMenuStrip>("toolsMenu").Items, text);
+        if (item == null) throw new InvalidOperationException("no menu item " + text);
+        item.PerformClick();
+        Pump(50);
+    }
+
+    private static ToolStripMenuItem FindItem(ToolStripItemCollection items, string text)
+    {
+        foreach (ToolStripItem i in items)
+        {
+            ToolStripMenuItem mi = i as ToolStripMenuItem;
+            if (mi == null) continue;
+            if (mi.Text != null && mi.Text.StartsWith(text, StringComparison.OrdinalIgnoreCase)) return mi;
+            ToolStripMenuItem inner = FindItem(mi.DropDownItems, text);
+            if (inner != null) return inner;
+        }
+        return null;
+    }
+
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control
     {
         foreach (Control c in root.Controls)
@@ -135,6 +190,7 @@ internal sealed class App : IDisposable
 
     public void Dispose()
     {
+        messageBoxes.Dispose();
         if (!Form.IsDisposed) { Form.Close(); Form.Dispose(); }
         Pump(100);
         try { Directory.Delete(Home, true); } catch { }

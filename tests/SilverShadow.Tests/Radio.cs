@@ -71,6 +71,19 @@ internal sealed class Radio : IDisposable
         return App.WaitFor(() => Frames().Contains(hex), ms);
     }
 
+    /// <summary>
+    /// The frequency of the last 05 (set frequency) frame the radio took, or 0.
+    /// </summary>
+    public long Tuned()
+    {
+        string f = Frames().LastOrDefault(x => x.StartsWith("05 ") && x.Length == 17);
+        if (f == null) return 0;
+        long hz = 0;
+        string[] b = f.Split(' ');
+        for (int i = 5; i >= 1; i--) hz = hz * 100 + (Convert.ToInt32(b[i], 16) >> 4) * 10 + (Convert.ToInt32(b[i], 16) & 15);
+        return hz;
+    }
+
     public int Count(string hex) { return Frames().Count(f => f == hex); }
 
     /// <summary>
