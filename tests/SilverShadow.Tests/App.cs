@@ -176,6 +176,28 @@ internal sealed class App : IDisposable
         return null;
     }
 
+    /// <summary>
+    /// Answers the next file dialog with this title: types the full path and confirms.
+    /// </summary>
+    public static void FileDialog(string title, string path)
+    {
+        WhenDialog(title, f =>
+        {
+            Find<ComboBox>(f, c => c.GetType() == typeof(ComboBox) && !c.Text.Contains("(*.")).Text = path;
+            Find<Button>(f, b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save").PerformClick();
+        });
+    }
+
+    /// <summary>
+    /// Runs blocking work (a network client) off this thread while the window keeps pumping.
+    /// </summary>
+    public static T Off<T>(Func<T> work, int ms = 10000)
+    {
+        var task = System.Threading.Tasks.Task.Run(work);
+        if (!WaitFor(() => task.IsCompleted, ms)) throw new TimeoutException();
+        return task.Result;
+    }
+
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control
     {
         foreach (Control c in root.Controls)
