@@ -153,14 +153,36 @@ internal sealed class App : IDisposable
     }
 
     /// <summary>
-    /// Clicks the Tools menu item whose text starts with the given text, at any depth.
+    /// Clicks the Tools menu item whose text starts with the last text given, at any depth below
+    /// the items the texts before it name.
     /// </summary>
-    public void Menu(string text)
+    public void Menu(params string[] path)
     {
-        ToolStripMenuItem item = FindItem(Get<ContextMenuStrip>("toolsMenu").Items, text);
-        if (item == null) throw new InvalidOperationException("no menu item " + text);
+        ToolStripItemCollection items = Get<ContextMenuStrip>("toolsMenu").Items;
+        ToolStripMenuItem item = null;
+        foreach (string text in path)
+        {
+            item = FindItem(items, text);
+            if (item == null) throw new InvalidOperationException("no menu item " + text);
+            items = item.DropDownItems;
+        }
         item.PerformClick();
         Pump(50);
+    }
+
+    /// <summary>
+    /// An item of a pop-up menu the program has just shown (one it keeps in no field).
+    /// </summary>
+    public static ToolStripItem ShownMenuItem(string text)
+    {
+        var strips = (System.Collections.Generic.List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        foreach (WeakReference w in strips.ToArray())
+        {
+            ContextMenuStrip menu = w.Target as ContextMenuStrip;
+            if (menu == null || !menu.Visible) continue;
+            foreach (ToolStripItem i in menu.Items) if (i.Text == text) return i;
+        }
+        return null;
     }
 
     private static ToolStripMenuItem FindItem(ToolStripItemCollection items, string text)

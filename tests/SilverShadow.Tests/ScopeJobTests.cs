@@ -63,6 +63,20 @@ public class ScopeJobTests
             Assert.Equal(held, Trace(app));
             app.Click("btnScopeHold");
             Assert.True(App.WaitFor(() => !Trace(app).SequenceEqual(held)));
+
+            SpectrumPanel spectrum = app.Get<SpectrumPanel>("spectrum");
+            app.Click("btnView");
+            Assert.True(App.WaitFor(() => spectrum.ViewMode == 3 && !spectrum.Visible));
+            app.Click("btnView");
+            Assert.True(App.WaitFor(() => spectrum.ViewMode == 0 && spectrum.Visible));
+            app.Click("btnWfColor");
+            Assert.True(App.WaitFor(() => spectrum.WaterfallColorMode == 0));
+            int speedSends = radio.Count("27 1A 00 00");
+            app.Click("btnWfSpeed");
+            Assert.True(App.WaitFor(() => spectrum.WaterfallSpeedMode == 3 && radio.Count("27 1A 00 00") > speedSends));
+            app.Menu("SCOPE AVG", "4x");
+            app.Menu("PEAK HOLD");
+            Assert.True(App.WaitFor(() => spectrum.AverageCount == 4 && spectrum.PeakHoldEnabled));
         }
     }
 
@@ -79,6 +93,12 @@ public class ScopeJobTests
             app.Click("btnNextActive");
             Assert.True(App.WaitFor(() => radio.Tuned() == 27185000 || radio.Tuned() == 27305000 || radio.Tuned() == 27065000));
             Assert.Contains("NEXT ACTIVE", app.Get<string>("statusText"));
+            int margin = app.Get<int>("activityMargin");
+            app.Click("btnActivityPlus");
+            Assert.Equal(margin + 2, app.Get<int>("activityMargin"));
+            app.Click("btnActivityMinus");
+            app.Click("btnActivityMinus");
+            Assert.Equal(margin - 2, app.Get<int>("activityMargin"));
         }
     }
 

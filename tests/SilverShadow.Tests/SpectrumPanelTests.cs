@@ -69,4 +69,30 @@ public class SpectrumPanelTests
         Assert.Equal(0.5, Trace(panel)[0], 3);
         Assert.Equal(14350000, panel.HighHz);
     }
+
+    [Fact]
+    public void DraggingAPassbandEdgeSetsItsPbtAndAMiddleClickCentres()
+    {
+        // 25 Hz per pixel, with the USB passband 14.2000-14.2024 MHz starting at x = 397.
+        var panel = new SpectrumPanel { Size = new System.Drawing.Size(796, 202), CurrentHz = 14200000, FilterWidthHz = 2400, OperatingMode = 1 };
+        panel.SetSweep(Flat(20), 14190175, 14209825);
+        var set = new List<int[]>();
+        int centred = 0;
+        var tuned = new List<long>();
+        panel.PbtSetRequested += (which, raw) => set.Add(new[] { which, raw });
+        panel.PbtCenterRequested += () => centred++;
+        panel.TuneRequested += hz => tuned.Add(hz);
+
+        ControlTests.Raise(panel, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 397, 60, 0));
+        ControlTests.Raise(panel, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 403, 60, 0));
+        ControlTests.Raise(panel, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 409, 60, 0));
+        ControlTests.Raise(panel, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 409, 60, 0));
+        ControlTests.Raise(panel, "OnMouseUp", new MouseEventArgs(MouseButtons.Middle, 1, 300, 60, 0));
+
+        // Moving the lower edge up 300 Hz, a quarter of half the width, is PBT1 at 128 + 32.
+        Assert.Equal(new[] { 1, 160 }, set[set.Count - 1]);
+        Assert.True(set.Count <= 2);
+        Assert.Empty(tuned);
+        Assert.Equal(1, centred);
+    }
 }
