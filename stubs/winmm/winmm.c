@@ -246,15 +246,21 @@ static void *input_thread(void *arg)
 
 uint32_t waveInGetNumDevs(void) { return DEVICES; }
 
-int waveInGetDevCapsW(uintptr_t id, WAVEINCAPSW *caps, uint32_t size)
+/* WAVEOUTCAPSW begins with the fields of WAVEINCAPSW, so one filler serves both. */
+static int get_caps(uintptr_t id, WAVEINCAPSW *caps, uint32_t size, uint32_t need, const char **names, int mapper)
 {
     if (id >= DEVICES && id != WAVE_MAPPER) return MMSYSERR_BADDEVICEID;
-    if (!caps || size < sizeof(WAVEINCAPSW)) return MMSYSERR_INVALPARAM;
-    memset(caps, 0, sizeof(WAVEINCAPSW));
-    put_name(caps->szPname, input_names[id == WAVE_MAPPER ? 0 : id]);
+    if (!caps || size < need) return MMSYSERR_INVALPARAM;
+    memset(caps, 0, need);
+    put_name(caps->szPname, names[id == WAVE_MAPPER ? mapper : id]);
     caps->dwFormats = 0xFFF;
     caps->wChannels = 2;
     return MMSYSERR_NOERROR;
+}
+
+int waveInGetDevCapsW(uintptr_t id, WAVEINCAPSW *caps, uint32_t size)
+{
+    return get_caps(id, caps, size, sizeof(WAVEINCAPSW), input_names, 0);
 }
 
 int waveInOpen(void **handle, uint32_t id, const WAVEFORMATEX *fmt, WaveInProc callback, uintptr_t instance, uint32_t flags)
@@ -426,13 +432,7 @@ uint32_t waveOutGetNumDevs(void) { return DEVICES; }
 
 int waveOutGetDevCapsW(uintptr_t id, WAVEOUTCAPSW *caps, uint32_t size)
 {
-    if (id >= DEVICES && id != WAVE_MAPPER) return MMSYSERR_BADDEVICEID;
-    if (!caps || size < sizeof(WAVEOUTCAPSW)) return MMSYSERR_INVALPARAM;
-    memset(caps, 0, sizeof(WAVEOUTCAPSW));
-    put_name(caps->szPname, output_names[id == WAVE_MAPPER ? 1 : id]);
-    caps->dwFormats = 0xFFF;
-    caps->wChannels = 2;
-    return MMSYSERR_NOERROR;
+    return get_caps(id, (WAVEINCAPSW *)caps, size, sizeof(WAVEOUTCAPSW), output_names, 1);
 }
 
 int waveOutOpen(void **handle, uint32_t id, const WAVEFORMATEX *fmt, uintptr_t callback, uintptr_t instance, uint32_t flags)
