@@ -44,16 +44,6 @@ public sealed class MeterControl : Control
     public double PeakFraction { get { return peak; } }
 
     /// <summary>
-    /// S0-S9 is raw 0-120 and S9+60 is raw 241, as the form's S text.
-    /// </summary>
-    public static string SText(int raw)
-    {
-        raw = Math.Max(0, Math.Min(241, raw));
-        if (raw <= 120) return "S" + Math.Max(0, Math.Min(9, (int)Math.Round(raw / 120.0 * 9.0))).ToString(CultureInfo.InvariantCulture);
-        return "S9+" + Math.Max(0, Math.Min(60, (int)Math.Round((raw - 120) / 121.0 * 60.0))).ToString(CultureInfo.InvariantCulture);
-    }
-
-    /// <summary>
     /// Two segments: half raw is 50 W and full raw is 100 W.
     /// </summary>
     public static int PowerWatts(int raw, int halfRaw, int fullRaw)
@@ -63,17 +53,6 @@ public sealed class MeterControl : Control
         int full = Math.Max(half + 1, fullRaw);
         double w = raw <= half ? raw / (double)half * 50.0 : 50.0 + (raw - half) / (double)(full - half) * 50.0;
         return (int)Math.Round(Math.Max(0, Math.Min(100, w)));
-    }
-
-    /// <summary>
-    /// Raw 0, 48, 80 and 120 are SWR 1.0, 1.5, 2.0 and 3.0; above 120 reads "&gt;3.0".
-    /// </summary>
-    public static string SwrText(int raw)
-    {
-        raw = Math.Max(0, Math.Min(255, raw));
-        if (raw > 120) return ">3.0";
-        double s = raw <= 48 ? 1.0 + raw / 48.0 * 0.5 : raw <= 80 ? 1.5 + (raw - 48) / 32.0 * 0.5 : 2.0 + (raw - 80) / 40.0;
-        return s.ToString("0.0", CultureInfo.InvariantCulture);
     }
 
     private double TargetFraction()
@@ -99,7 +78,7 @@ public sealed class MeterControl : Control
     private string MainText()
     {
         if (TxActive) return PowerWatts(powerRaw, PowerHalfRaw, PowerFullRaw).ToString(CultureInfo.InvariantCulture) + " W";
-        return string.IsNullOrEmpty(MeterText) ? SText(rawValue) : MeterText;
+        return string.IsNullOrEmpty(MeterText) ? SilverShadowForm.SText(rawValue) : MeterText;
     }
 
     private Color BarColor(double f)
@@ -179,7 +158,7 @@ public sealed class MeterControl : Control
             }
             TextRenderer.DrawText(g, caption, smallFont, new Rectangle(8, 6, w / 3, h / 8), SilverShadowTheme.AccentLight, TextFormatFlags.NoPadding);
             if (TxActive)
-                TextRenderer.DrawText(g, "SWR " + SwrText(swrRaw), smallFont, new Rectangle(w / 2, h - h / 7 - 4, w / 2 - 10, h / 7), swrRaw >= 80 ? Color.FromArgb(255, 145, 68) : Color.FromArgb(165, 205, 188), TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, "SWR " + SilverShadowForm.SwrDisplay(swrRaw), smallFont, new Rectangle(w / 2, h - h / 7 - 4, w / 2 - 10, h / 7), swrRaw >= 80 ? Color.FromArgb(255, 145, 68) : Color.FromArgb(165, 205, 188), TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
     }
 

@@ -42,10 +42,10 @@ public sealed class MiniBar : Control
             fraction = w / 100.0;
             text = w.ToString(CultureInfo.InvariantCulture) + " W";
         }
-        else if (cap == "SWR") { fraction = raw / 120.0; text = MeterControl.SwrText(raw); }
+        else if (cap == "SWR") { fraction = raw / 120.0; text = SilverShadowForm.SwrDisplay(raw); }
         else if (cap == "ALC") { fraction = raw / 120.0; text = ((int)Math.Round(Math.Min(1, raw / 120.0) * 100)).ToString(CultureInfo.InvariantCulture) + "%"; }
         else if (cap == "COMP") { fraction = raw / 241.0; text = ((int)Math.Round(Math.Min(1, raw / 241.0) * 100)).ToString(CultureInfo.InvariantCulture) + "%"; }
-        else { fraction = raw / 241.0; text = MeterControl.SText(raw); }
+        else { fraction = raw / 241.0; text = SilverShadowForm.SText(raw); }
         fraction = Math.Max(0, Math.Min(1, fraction));
     }
 

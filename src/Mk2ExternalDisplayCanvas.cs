@@ -112,12 +112,6 @@ public sealed class Mk2ExternalDisplayCanvas : Control
         return Math.Max(0, Math.Min(1, s.SMRaw / 241.0));
     }
 
-    private static string FreqText(long hz)
-    {
-        if (hz <= 0) return "--.---.---";
-        return (hz / 1000000).ToString("00", CultureInfo.InvariantCulture) + "." + (hz / 1000 % 1000).ToString("000", CultureInfo.InvariantCulture) + "." + (hz % 1000).ToString("000", CultureInfo.InvariantCulture);
-    }
-
     /// <summary>
     /// The colour fading in and out about once a second.
     /// </summary>
@@ -164,19 +158,19 @@ public sealed class Mk2ExternalDisplayCanvas : Control
             string modeText = (s.Mode ?? "--") + "  FIL" + s.Filter.ToString(CultureInfo.InvariantCulture) + "  •  " + (s.Model ?? "");
             if (viewMode == 4)
             {
-                TextRenderer.DrawText(g, FreqText(s.FrequencyHz) + "   " + modeText, mid, header, freqColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, SilverShadowForm.FreqText(s.FrequencyHz) + "   " + modeText, mid, header, freqColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             else
             {
                 Rectangle freq = new Rectangle(header.Left, header.Top, header.Width * 3 / 5, header.Height * 2 / 3);
-                TextRenderer.DrawText(g, FreqText(s.FrequencyHz), big, freq, freqColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, SilverShadowForm.FreqText(s.FrequencyHz), big, freq, freqColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 TextRenderer.DrawText(g, modeText, mid, new Rectangle(header.Left, freq.Bottom, freq.Width, header.Height / 3), accent, TextFormatFlags.Top | TextFormatFlags.NoPadding);
                 // The meter: S-units in receive, the power bar in transmit.
                 Rectangle meter = new Rectangle(header.Left + header.Width * 3 / 5 + 10, header.Top + header.Height / 6, header.Width * 2 / 5 - 10, Math.Max(10, header.Height / 4));
                 using (SolidBrush track = new SolidBrush(Color.FromArgb(37, 51, 55))) g.FillRectangle(track, meter);
                 using (SolidBrush fill = new SolidBrush(s.Tx ? Color.FromArgb(237, 184, 98) : Color.FromArgb(66, 208, 221)))
                     g.FillRectangle(fill, meter.Left, meter.Top, (int)Math.Round(meter.Width * meterFraction), meter.Height);
-                string meterText = s.Tx ? "PO " + ((int)Math.Round(target * 100)).ToString(CultureInfo.InvariantCulture) + "%" : MeterControl.SText(s.SMRaw);
+                string meterText = s.Tx ? "PO " + ((int)Math.Round(target * 100)).ToString(CultureInfo.InvariantCulture) + "%" : SilverShadowForm.SText(s.SMRaw);
                 TextRenderer.DrawText(g, meterText, mid, new Rectangle(meter.Left, meter.Bottom + 4, meter.Width, meter.Height + 8), s.Tx ? Color.FromArgb(255, 190, 120) : accent, TextFormatFlags.Right | TextFormatFlags.NoPadding);
                 int bx = meter.Left, by = meter.Bottom + meter.Height + 16, bh = Math.Max(16, h / 30);
                 Badge(g, small, s.Agc, accent, ref bx, by, bh);
@@ -233,7 +227,7 @@ public sealed class Mk2ExternalDisplayCanvas : Control
         if (s.VfoOutsideScope)
         {
             bool below = s.FrequencyHz < lo;
-            TextRenderer.DrawText(g, below ? "◀ VFO " + FreqText(s.FrequencyHz) : "VFO " + FreqText(s.FrequencyHz) + " ▶", mid, area, Color.FromArgb(255, 80, 80), (below ? TextFormatFlags.Left : TextFormatFlags.Right) | TextFormatFlags.Top);
+            TextRenderer.DrawText(g, below ? "◀ VFO " + SilverShadowForm.FreqText(s.FrequencyHz) : "VFO " + SilverShadowForm.FreqText(s.FrequencyHz) + " ▶", mid, area, Color.FromArgb(255, 80, 80), (below ? TextFormatFlags.Left : TextFormatFlags.Right) | TextFormatFlags.Top);
         }
         else if (s.FrequencyHz > 0)
         {

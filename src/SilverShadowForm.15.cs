@@ -76,7 +76,7 @@ public sealed partial class SilverShadowForm
     /// </summary>
     private string ModeName(int m) { if (m == 0) return "LSB"; if (m == 1) return "USB"; if (m == 2) return "AM"; if (m == 3) return "CW"; if (m == 4) return "RTTY"; if (m == 5) return "FM"; if (m == 7) return "CW-R"; if (m == 8) return "RTTY-R"; return "--"; }
     // Two segments: S0-S9 = 0-120 raw, S9-S9+60 = 120-241 raw
-    private string SText(int raw)
+    internal static string SText(int raw)
     {
         // Clamped to 0..241. For example, raw 60 gives 4.5, which Math.Round rounds to even (S4).
         // Raw 181 gives 61/121*60 = 30.25, shown as S9+30.
@@ -90,7 +90,7 @@ public sealed partial class SilverShadowForm
     /// 14074000 becomes "14.074.000", and 7 MHz becomes "07.000.000". Above 99 MHz the first group
     /// grows to three digits.
     /// </summary>
-    private string FreqText(long hz) { if (hz <= 0) return "--.---.---"; long m = hz / 1000000; long k = (hz / 1000) % 1000; long h = hz % 1000; return m.ToString("00") + "." + k.ToString("000") + "." + h.ToString("000"); }
+    internal static string FreqText(long hz) { if (hz <= 0) return "--.---.---"; long m = hz / 1000000; long k = (hz / 1000) % 1000; long h = hz % 1000; return m.ToString("00") + "." + k.ToString("000") + "." + h.ToString("000"); }
     private void UpdateToneButtons()
     {
         RefreshCompactRogerCaption();

@@ -301,7 +301,7 @@ public sealed partial class SilverShadowForm : Form {
         }
     }
 
-    private string SwrDisplay(int raw) {
+    internal static string SwrDisplay(int raw) {
         raw = Math.Max(0, Math.Min(255, raw));
         // Piecewise-linear curve through raw 0→1.0, 48→1.5, 80→2.0 and 120→3.0. For example, raw
         // 100 gives 2.0 + 20/40 = 2.5. Keep it in step with SwrValue.

@@ -291,9 +291,9 @@ int waveInUnprepareHeader(void *h, WAVEHDR *hdr, uint32_t size)
     return MMSYSERR_NOERROR;
 }
 
-int waveInAddBuffer(void *h, WAVEHDR *hdr, uint32_t size)
+/* Queues a prepared header for the device's thread: waveInAddBuffer and waveOutWrite. */
+static int enqueue(Device *d, WAVEHDR *hdr, uint32_t size)
 {
-    Device *d = h;
     if (!d) return MMSYSERR_INVALHANDLE;
     if (!hdr || size < sizeof(WAVEHDR) || hdr->dwBufferLength == 0) return MMSYSERR_INVALPARAM;
     if (!(hdr->dwFlags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
@@ -306,6 +306,8 @@ int waveInAddBuffer(void *h, WAVEHDR *hdr, uint32_t size)
     pthread_mutex_unlock(&d->lock);
     return MMSYSERR_NOERROR;
 }
+
+int waveInAddBuffer(void *h, WAVEHDR *hdr, uint32_t size) { return enqueue(h, hdr, size); }
 
 int waveInStart(void *h)
 {
@@ -452,20 +454,7 @@ int waveOutOpen(void **handle, uint32_t id, const WAVEFORMATEX *fmt, uintptr_t c
 int waveOutPrepareHeader(void *h, WAVEHDR *hdr, uint32_t size) { return waveInPrepareHeader(h, hdr, size); }
 int waveOutUnprepareHeader(void *h, WAVEHDR *hdr, uint32_t size) { return waveInUnprepareHeader(h, hdr, size); }
 
-int waveOutWrite(void *h, WAVEHDR *hdr, uint32_t size)
-{
-    Device *d = h;
-    if (!d) return MMSYSERR_INVALHANDLE;
-    if (!hdr || size < sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
-    if (!(hdr->dwFlags & WHDR_PREPARED)) return WAVERR_UNPREPARED;
-    pthread_mutex_lock(&d->lock);
-    if (d->count >= MAX_QUEUE || d->closed) { pthread_mutex_unlock(&d->lock); return MMSYSERR_INVALPARAM; }
-    hdr->dwFlags = (hdr->dwFlags & ~WHDR_DONE) | WHDR_INQUEUE;
-    d->queue[d->count++] = hdr;
-    pthread_cond_signal(&d->wake);
-    pthread_mutex_unlock(&d->lock);
-    return MMSYSERR_NOERROR;
-}
+int waveOutWrite(void *h, WAVEHDR *hdr, uint32_t size) { return enqueue(h, hdr, size); }
 
 int waveOutReset(void *h)
 {

@@ -73,7 +73,7 @@ internal sealed class App : IDisposable
 
     public object Call(string method, params object[] args)
     {
-        try { return typeof(SilverShadowForm).GetMethod(method, Members).Invoke(Form, args); }
+        try { return typeof(SilverShadowForm).GetMethod(method, Members | BindingFlags.Static).Invoke(Form, args); }
         catch (TargetInvocationException ex) { throw ex.InnerException; }
     }
 

@@ -104,13 +104,18 @@ public class ServicesTests : IDisposable
                 hub.Close();
             });
             app.Menu("EXTERNAL APPS");
-            Assert.True(app.WaitForMessage("OK  get_freq"));
+            Assert.True(app.WaitForMessage("OK  get_freq"), string.Join(" | ", app.Messages));
             Assert.True(app.Get<bool>("catBrokerAllowTx"));
-            Assert.Equal(new[] { "RPRT 0" }, Cat("T 1")[0]);
+            List<string[]> keyed = Cat("T 1", "t", "T 0");
+            Assert.Equal(new[] { "RPRT 0" }, keyed[0]);
+            Assert.Equal(new[] { "1" }, keyed[1]);
+            Assert.Equal(new[] { "RPRT 0" }, keyed[2]);
             Assert.True(radio.Got("1C 00 01"));
-            Assert.True(App.WaitFor(() => app.Get<int>("lastTx") == 1));
-            Assert.Equal(new[] { "RPRT 0" }, Cat("T 0")[0]);
             Assert.True(radio.Got("1C 00 00"));
+            // A client that leaves while keyed is taken back to receive.
+            int offs = radio.Count("1C 00 00");
+            Assert.Equal(new[] { "RPRT 0" }, Cat("T 1")[0]);
+            Assert.True(App.WaitFor(() => radio.Count("1C 00 00") > offs));
         }
     }
 
