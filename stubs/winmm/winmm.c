@@ -58,12 +58,9 @@ typedef struct {
     uint16_t wChannels, wReserved1;
 } WAVEINCAPSW;
 
+/* WAVEOUTCAPSW is WAVEINCAPSW with dwSupport after it. */
 typedef struct {
-    uint16_t wMid, wPid;
-    uint32_t vDriverVersion;
-    uint16_t szPname[32];
-    uint32_t dwFormats;
-    uint16_t wChannels, wReserved1;
+    WAVEINCAPSW in;
     uint32_t dwSupport;
 } WAVEOUTCAPSW;
 
@@ -246,7 +243,7 @@ static void *input_thread(void *arg)
 
 uint32_t waveInGetNumDevs(void) { return DEVICES; }
 
-/* WAVEOUTCAPSW begins with the fields of WAVEINCAPSW, so one filler serves both. */
+/* Fills the fields input and output capabilities share; need is the caller's struct size. */
 static int get_caps(uintptr_t id, WAVEINCAPSW *caps, uint32_t size, uint32_t need, const char **names, int mapper)
 {
     if (id >= DEVICES && id != WAVE_MAPPER) return MMSYSERR_BADDEVICEID;
@@ -434,7 +431,7 @@ uint32_t waveOutGetNumDevs(void) { return DEVICES; }
 
 int waveOutGetDevCapsW(uintptr_t id, WAVEOUTCAPSW *caps, uint32_t size)
 {
-    return get_caps(id, (WAVEINCAPSW *)caps, size, sizeof(WAVEOUTCAPSW), output_names, 1);
+    return caps ? get_caps(id, &caps->in, size, sizeof(WAVEOUTCAPSW), output_names, 1) : MMSYSERR_INVALPARAM;
 }
 
 int waveOutOpen(void **handle, uint32_t id, const WAVEFORMATEX *fmt, uintptr_t callback, uintptr_t instance, uint32_t flags)
